@@ -67,7 +67,7 @@ namespace Calnetro
         }
 
         // ---------- command line use ----------
-        static int Cli(string[] a)
+        internal static int Cli(string[] a)
         {
             try
             {
