@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Calnetro.Tests
+{
+    /// <summary>Drives the real windows: protected input handlers, modal dialogs step by step.</summary>
+    static class Ui
+    {
+        static void Call(Control c, string method, EventArgs e)
+        {
+            typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
+        }
+
+        public static void Click(Control c) { Call(c, "OnClick", EventArgs.Empty); Pump(); }
+
+        public static void Key(Control c, Keys k) { Call(c, "OnKeyDown", new KeyEventArgs(k)); Pump(); }
+
+        public static void Mouse(Control c, string what, int x)
+        {
+            Call(c, "OnMouse" + what, new MouseEventArgs(MouseButtons.Left, 1, x, c.Height / 2, 0));
+            Pump();
+        }
+
+        public static void Pump()
+        {
+            for (int i = 0; i < 5; i++) Application.DoEvents();
+        }
+
+        public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control
+        {
+            return All(root).OfType<T>().FirstOrDefault(c => match == null || match(c));
+        }
+
+        public static System.Collections.Generic.IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        public static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().LastOrDefault(); }
+
+        /// <summary>
+        /// Runs each step on a timer while a modal dialog runs, moving on when a step returns
+        /// true. After 30 s every open dialog is closed and the test fails.
+        /// </summary>
+        public static void WhileModal(Action open, params Func<bool>[] steps)
+        {
+            int n = 0;
+            DateTime end = DateTime.Now.AddSeconds(30);
+            bool timedOut = false;
+            var t = new Timer { Interval = 100 };
+            t.Tick += delegate
+            {
+                if (DateTime.Now > end)
+                {
+                    timedOut = true;
+                    t.Stop();
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.Close();
+                    return;
+                }
+                if (n < steps.Length && steps[n]()) n++;
+                if (n == steps.Length) t.Stop();
+            };
+            t.Start();
+            try { open(); }
+            finally { t.Stop(); t.Dispose(); }
+            Assert.False(timedOut, "step " + n + " of " + steps.Length + " never finished");
+        }
+    }
+}
