@@ -45,6 +45,36 @@ namespace Calnetro.Tests
 
         public static T Open<T>() where T : Form { return Application.OpenForms.OfType<T>().LastOrDefault(); }
 
+        static Form Dialog() { return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible); }
+
+        /// <summary>A step for Mono's file dialog: types the path and presses Save or Open.</summary>
+        public static Func<bool> PickFile(string path)
+        {
+            return () =>
+            {
+                Form d = Dialog();
+                ComboBox name = d == null ? null : Find<ComboBox>(d, c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                if (name == null) return false;
+                name.Text = path;
+                Find<Button>(d, b => b.Text == "Save" || b.Text == "Open").PerformClick();
+                return true;
+            };
+        }
+
+        /// <summary>A step for Mono's folder dialog: sets the dialog's path and presses OK.</summary>
+        public static Func<bool> PickFolder(string path)
+        {
+            return () =>
+            {
+                Form d = Dialog();
+                if (d == null || Find<TreeView>(d) == null) return false;
+                var owner = (FolderBrowserDialog)d.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d);
+                owner.SelectedPath = path;
+                Find<Button>(d, b => b.Text == "OK").PerformClick();
+                return true;
+            };
+        }
+
         /// <summary>
         /// Runs each step on a timer while a modal dialog runs, moving on when a step returns
         /// true. After 30 s every open dialog is closed and the test fails.
