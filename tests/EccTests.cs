@@ -8,24 +8,17 @@ using Xunit;
 namespace Calnetro.Tests
 {
     /// <summary>The ECC, USB-stick, licence, coffee and automation jobs, in the code's own ECC test mode.</summary>
-    public class EccTests : IDisposable
+    public class EccTests : WindowTest
     {
-        readonly MainForm f;
-
         public EccTests()
         {
-            Program.Quiet = true;
-            Program.Log.Clear();
-            f = new MainForm();
-            f.Show();
-            Ui.Pump();
             f.LoadFirmware(Firmware.Navi21Rom());
             Ui.Pump();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            f.Close(); f.Dispose(); Ui.Pump();
+            base.Dispose();
             Environment.SetEnvironmentVariable("CALNETRO_FAKE_ECC", null);
         }
 
@@ -34,12 +27,11 @@ namespace Calnetro.Tests
         {
             Environment.SetEnvironmentVariable("CALNETRO_FAKE_ECC", mode);
             typeof(Ecc).GetField("fake", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            Ui.Click(Ui.Find<Label>(f, l => l.Text == "Memory ECC" && l.Cursor == Cursors.Hand));
+            Tab("Memory ECC");
         }
 
         ListBox Cards { get { return Ui.Find<ListBox>(f, l => l.SelectionMode == SelectionMode.MultiExtended); } }
-        FlatButton Btn(Control root, string text) { return Ui.Find<FlatButton>(root, b => b.Text == text); }
-        string EccStatus { get { return Btn(f, "Refresh").Parent.Controls.OfType<Label>().Single(l => !l.AutoSize).Text; } }
+        string EccStatus { get { return Btn("Refresh").Parent.Controls.OfType<Label>().Single(l => !l.AutoSize).Text; } }
 
         [Fact]
         public void SwitchingACardLeavesARestartPending()
@@ -51,7 +43,7 @@ namespace Calnetro.Tests
             Cards.SetSelected(2, true);
             EccCard c = (EccCard)Cards.SelectedItem;
             Assert.False(c.Pending);
-            Ui.Click(Btn(f, "Turn ECC ON"));
+            Ui.Click(Btn("Turn ECC ON"));
             Assert.Contains("Robjørn - Memory ECC: Turn memory ECC ON for 1 card?", Program.Log);
             Assert.Equal("Robjørn: Done. Restart the PC to apply.", Program.Log.Last());
             Assert.True(((EccCard)Cards.Items[2]).Pending);
@@ -72,7 +64,7 @@ namespace Calnetro.Tests
             WipeWarningForm wipe = null;
             try
             {
-                Ui.WhileModal(() => Ui.Click(Btn(f, "Turn ECC ON")),
+                Ui.WhileModal(() => Ui.Click(Btn("Turn ECC ON")),
                     () => Ui.Open<UsbStickForm>() != null,
                     () =>
                     {
@@ -80,7 +72,7 @@ namespace Calnetro.Tests
                         Assert.Equal(4, list.CheckedItems.Count);
                         Assert.Equal("Disk 3  ·  SanDisk Ultra USB 3.0  ·  15.4 GB  ·  E:", Ui.Find<ComboBox>(Ui.Open<UsbStickForm>()).Text);
                         for (int i = 0; i < 4; i++) list.SetItemChecked(i, false);
-                        Ui.Click(Btn(Ui.Open<UsbStickForm>(), "Write the stick…"));
+                        Ui.Click(Btn("Write the stick…", Ui.Open<UsbStickForm>()));
                         return true;
                     },
                     () => Program.Log.Last() == "Robjørn: Tick at least one card.",
@@ -89,7 +81,7 @@ namespace Calnetro.Tests
                         UsbStickForm usb = Ui.Open<UsbStickForm>();
                         Ui.Find<CheckedListBox>(usb).SetItemChecked(1, true);
                         // Clicked after this step returns, so the wipe warning's own modal loop keeps the steps running.
-                        usb.BeginInvoke((Action)(() => Ui.Click(Btn(usb, "Write the stick…"))));
+                        usb.BeginInvoke((Action)(() => Ui.Click(Btn("Write the stick…", usb))));
                         return true;
                     },
                     () => (wipe = Ui.Open<WipeWarningForm>()) != null,
@@ -122,7 +114,7 @@ namespace Calnetro.Tests
         public void LicenceAndCoffeeButtonsOpenTheirDialogs()
         {
             string addr = null, close = null;
-            Ui.WhileModal(() => Ui.Click(Btn(f, "License")),
+            Ui.WhileModal(() => Ui.Click(Btn("License")),
                 () => Ui.Open<ToolLicForm>() != null,
                 () =>
                 {
@@ -132,12 +124,12 @@ namespace Calnetro.Tests
                     return true;
                 });
             Assert.Equal("Close", close);
-            Ui.WhileModal(() => Ui.Click(Btn(f, "☕  Buy me a coffee")),
+            Ui.WhileModal(() => Ui.Click(Btn("☕  Buy me a coffee")),
                 () => Ui.Open<CoffeeForm>() != null,
                 () =>
                 {
                     addr = Ui.Find<TextBox>(Ui.Open<CoffeeForm>()).Text;
-                    Ui.Click(Btn(Ui.Open<CoffeeForm>(), "Close"));
+                    Ui.Click(Btn("Close", Ui.Open<CoffeeForm>()));
                     return true;
                 });
             Assert.Equal(Program.BtcAddress, addr);

@@ -7,32 +7,18 @@ using Xunit;
 namespace Calnetro.Tests
 {
     /// <summary>The main window's firmware jobs, as Program.Main starts it after the licence gate.</summary>
-    public class MainFormTests : IDisposable
+    public class MainFormTests : WindowTest
     {
-        readonly MainForm f;
         readonly string rom = Firmware.Navi21Rom();
-
-        public MainFormTests()
-        {
-            Program.Quiet = true;
-            Program.Log.Clear();
-            f = new MainForm();
-            f.Show();
-            Ui.Pump();
-        }
-
-        public void Dispose() { f.Close(); f.Dispose(); Ui.Pump(); }
 
         void Load(string path) { f.LoadFirmware(path); Ui.Pump(); }
         Label L(string start) { return Ui.Find<Label>(f, l => l.Text.StartsWith(start)); }
-        FlatButton Btn(string text) { return Ui.Find<FlatButton>(f, b => b.Text == text); }
         KnobRow Row(string key) { return Ui.Find<KnobRow>(f, r => r.K.Key == key); }
         string Status { get { return Btn("Export files…").Parent.Controls.OfType<Label>().Single().Text; } }
         string Summary { get { return L("PENDING CHANGES").Parent.Controls.OfType<Label>().Last().Text; } }
         Box Custom { get { return Ui.Find<Box>(f, b => b.T.Multiline); } }
         ListBox Fields { get { return Ui.Find<ListBox>(f, l => l.SelectionMode == SelectionMode.One); } }
         int Shown { get { return int.Parse(Ui.Find<Label>(f, l => l.Text.EndsWith(" shown")).Text.Split(' ')[0]); } }
-        void Tab(string name) { Ui.Click(Ui.Find<Label>(f, l => l.Text == name && l.Cursor == Cursors.Hand)); }
 
         void Enter(KnobRow r, double v)
         {

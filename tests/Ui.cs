@@ -103,4 +103,24 @@ namespace Calnetro.Tests
             Assert.False(timedOut, "step " + n + " of " + steps.Length + " never finished");
         }
     }
+
+    /// <summary>The main window as Program.Main opens it past the licence gate, with pop-ups logged.</summary>
+    public abstract class WindowTest : IDisposable
+    {
+        protected readonly MainForm f;
+
+        protected WindowTest()
+        {
+            Program.Quiet = true;
+            Program.Log.Clear();
+            f = new MainForm();
+            f.Show();
+            Ui.Pump();
+        }
+
+        public virtual void Dispose() { f.Close(); f.Dispose(); Ui.Pump(); }
+
+        protected FlatButton Btn(string text, Control root = null) { return Ui.Find<FlatButton>(root ?? f, b => b.Text == text); }
+        protected void Tab(string name) { Ui.Click(Ui.Find<Label>(f, l => l.Text == name && l.Cursor == Cursors.Hand)); }
+    }
 }
