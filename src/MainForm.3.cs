@@ -282,7 +282,7 @@ namespace Calnetro
         /// <summary>
         /// Parses with the invariant culture first and then the user's culture, so "2,5" also works
         /// where a comma is the decimal sign. Bad input restores the old text. The value is rounded
-        /// to the step, so 2573 with step 5 becomes 2575.
+        /// to the step, so 2573 with step 5 becomes 2575; the row's own value is left as it is.
         /// </summary>
         void OnEntry(KnobRow r)
         {
@@ -297,7 +297,7 @@ namespace Calnetro
                 r.Entry.T.Text = KnobRow.Fmt(r.Value);
                 return;
             }
-            v = Math.Round(v / r.K.Step) * r.K.Step;
+            v = Math.Abs(v - r.Value) < 1e-9 ? r.Value : Math.Round(v / r.K.Step) * r.K.Step;
             if (Math.Abs(v - r.Value) < 1e-9)
             {
                 r.Entry.T.Text = KnobRow.Fmt(v);

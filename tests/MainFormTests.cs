@@ -55,6 +55,12 @@ namespace Calnetro.Tests
         public void KnobEntrySliderAndResetUpdatePendingChanges()
         {
             Load(rom);
+            KnobRow g = Row("gfx");
+            Ui.Key(g.Entry.T, Keys.Return);
+            Assert.Equal("2571", g.Entry.T.Text);
+            Assert.StartsWith("0 change(s) pending", Status);
+            Assert.True(Btn("Stock").Selected);
+
             KnobRow p = Row("power");
             Enter(p, 275);
             Assert.Equal("Stock 250 W   ·   range 125 - 375   ·   +25 W (+10.0%)", p.Info.Text);
@@ -63,11 +69,12 @@ namespace Calnetro.Tests
             Assert.StartsWith("2 change(s) pending   ·   SHA-256 ", Status);
             Assert.True(Btn("Custom").Selected);
 
-            KnobRow g = Row("gfx");
             Ui.Mouse(g.Slider, "Down", g.Slider.Width);
             Ui.Mouse(g.Slider, "Up", g.Slider.Width);
             Assert.Equal(2955, g.Value);
             Assert.Equal("2955", g.Entry.T.Text);
+            Enter(g, 2603);
+            Assert.Equal(2605, g.Value);
             Assert.StartsWith("4 change(s) pending", Status);
 
             Ui.Click(p.Reset);
