@@ -146,7 +146,7 @@ namespace Calnetro
             R("GamingClk\\[\\w+\\]", "Clocks", "Rated game clock {e}", "The clock AMD advertises (for example 2200 MHz on the V620). Reporting only, it doesn't limit anything.",
               "No need to change it.", Risk.Safe);
 
-            R("GfxclkF(idle|init|gfxoffEntry)|GfxclkFopt|GfxclkDsMaxFreq|GfxclkSlewRate|GfxclkFreqHighTempLimit|SmnclkDpmFreq\\[\\w+\\]|Mp0clkFreq\\[\\w+\\]|LclkFreq\\[\\w+\\]|FclkBoostFreq|UclkDpm\\w+|GfxDcs\\w+|Dcs\\w+|GfxGpo\\w+|GfxclkSource",
+            R("GfxclkF(idle|init|gfxoffEntry)|GfxclkFopt|GfxclkDsMaxFreq|GfxclkSlewRate|GfxclkFreqHighTempLimit|SmnclkDpmFreq\\[\\w+\\]|Mp0clkFreq\\[\\w+\\]|LclkFreq\\[\\w+\\]|FclkBoostFreq|UclkDpm(?!Pstates)\\w+|GfxDcs\\w+|Dcs(?!GfxOffVoltage)\\w+|GfxGpo\\w+|GfxclkSource",
               "Clocks", "Special-purpose clock", "A clock used in one specific state: idle, power-on, low-power sleep or internal housekeeping.",
               "Leave as is. These don't set your top speed.", Risk.Careful);
 

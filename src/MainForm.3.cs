@@ -185,6 +185,7 @@ namespace Calnetro
             foreach (Label l in presetBar.Controls.OfType<Label>().Where(l => l.Tag is string).ToList())
             {
                 presetBar.Controls.Remove(l);
+                l.Dispose();
             }
             Label pl = Lbl.Make("Preset", Th.F(9.5f), Th.Muted, Th.BG);
             pl.Tag = "preset";
@@ -514,6 +515,7 @@ namespace Calnetro
             {
                 buildError = ex.Message;
                 current = null;
+                currentChanges = new List<Change>();
                 summaryText.Text = ex.Message;
                 summaryText.ForeColor = Th.Warn;
                 status.Text = "Fix the error before exporting.";

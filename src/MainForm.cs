@@ -676,6 +676,7 @@ namespace Calnetro
             // Cards with a non-zero CmError fall into neither list, so they are never switched or
             // sent to the USB route.
             List<EccCard> none = sel.Where(c => !c.Supported && c.CmError == 0).ToList();
+            string usbNote = null;
             if (none.Count > 0)
             {
                 DialogResult go = Msg.Show(this,
@@ -687,8 +688,10 @@ namespace Calnetro
                 if (go == DialogResult.Yes)
                 {
                     // MakeUsb shows a modal dialog, so the supported cards below are only handled
-                    // after it closes.
+                    // after it closes. Its status text is kept past the refresh below.
+                    string was = eccStatus.Text;
                     MakeUsb(none, on);
+                    usbNote = eccStatus.Text != was ? eccStatus.Text : null;
                 }
                 else if (go == DialogResult.No)
                 {
@@ -731,6 +734,11 @@ namespace Calnetro
             // cards come back in the same order, and indices past the new count are skipped.
             List<int> picked = eccList.SelectedIndices.Cast<int>().ToList();
             RefreshEcc();
+            if (usbNote != null)
+            {
+                eccStatus.Text = usbNote;
+                eccLayoutRight();
+            }
             foreach (int i in picked)
             {
                 if (i < eccList.Items.Count)

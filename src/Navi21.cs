@@ -88,8 +88,8 @@ namespace Calnetro
 
             // od.setting_count sits 8 bytes into od, after the 1-byte revision, 3-byte reserve and
             // 4-byte feature_count. More than 64 settings cannot fit the 64-entry od.max/od.min
-            // arrays. The length check keeps the 4-byte read inside the buffer.
-            if (d.Length >= osOd + 12 && BitConverter.ToUInt32(d, osOd + 8) > 64)
+            // arrays. The offset and length checks keep the 4-byte read inside the buffer.
+            if (osOd >= 0 && d.Length >= osOd + 12 && BitConverter.ToUInt32(d, osOd + 8) > 64)
                 t.Problems.Add("Overdrive table looks wrong");
         }
 

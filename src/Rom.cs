@@ -171,7 +171,7 @@ namespace Calnetro
             if (um > 0 && um + 56 < d.Length && d[um + 2] == 3 && d[um + 3] == 3)    // v3.3
             {
                 byte m = d[um + 26]; // UmcIpMemoryType
-                string type = m == 0x70 ? "GDDR6" : m == 0x60 ? "GDDR5" : (m == 0x50 || m == 0x51) ? "HBM2" : null;
+                string type = m == 0x70 ? "GDDR6" : m == 0x50 ? "GDDR5" : (m == 0x60 || m == 0x61) ? "HBM2" : null;
                 // Any other type code leaves MemType and both ECC flags null.
                 if (type != null)
                 {

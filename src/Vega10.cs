@@ -75,7 +75,7 @@ namespace Calnetro
             gfxTop = gN - 1;
 
             int mo = off("MclkDependencyTableOffset");
-            int mN = d[mo + 1];
+            int mN = mo + 1 < d.Length ? d[mo + 1] : 0;
             for (int i = 0; i < mN; i++)
             {
                 // Memory clock entries are 7 bytes, with the same Clk/VddInd placement as the GFX
@@ -87,7 +87,7 @@ namespace Calnetro
             mclkTop = mN - 1;
 
             int vo = off("VddcLookupTableOffset");
-            int vN = d[vo + 1];
+            int vN = vo + 1 < d.Length ? d[vo + 1] : 0;
             // Voltage entries are packed 16-bit values, so entry i sits at vo + 2 + 2i.
             for (int i = 0; i < vN; i++) t.Add(new Field { Name = "Vddc[" + i + "]", Type = FT.U16, Unit = "mV", Offset = vo + 2 + i * 2 });
 
