@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -115,7 +114,7 @@ public static class Ecc {
                         string drv = (k.GetValue("Driver") ?? "").ToString();
                         if (drv.Length > 0) { c.RegPath = @"\Registry\Machine\SYSTEM\CurrentControlSet\Control\Class\" + drv; c.VramBytes = ReadVram(c.RegPath); }
                         // A code that can't be converted leaves CmError as it was.
-                        try { c.CmError = Convert.ToInt32(o["ConfigManagerErrorCode"] ?? (object)0); } catch { }
+                        try { c.CmError = Convert.ToInt32(o["ConfigManagerErrorCode"] ?? 0); } catch { }
                         list.Add(c);
                         diag.AppendFormat("Windows: {0} | {1} | {2} | code {3} | {4:0.0} GB\r\n", id, name, loc, c.CmError, c.VramGB);
                     }

@@ -24,9 +24,6 @@ namespace Calnetro
         public int Sec = -1;
         public int Ded = -1;
 
-        public EccCard()
-        {
-        }
         /// <summary>
         /// Any positive mode counts as on.
         /// </summary>

@@ -5,9 +5,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Management;
+using System.Text;
 using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Calnetro
@@ -362,7 +361,7 @@ namespace Calnetro
                 return;
             }
             string ps1 = Path.Combine(WorkDir(), "remove_windows.ps1");
-            File.WriteAllText(ps1, Editor.Ps1(rom.Stock.Data, rom.Vendor, new[] { dev }.Concat(rom.AlsoDevices)), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(ps1, Editor.Ps1(rom.Stock.Data, rom.Vendor, new[] { dev }.Concat(rom.AlsoDevices)), new UTF8Encoding(false));
             if (RunElevated(ps1, "-Remove"))
             {
                 status.Text = "Removing… approve the admin prompt.";
@@ -387,7 +386,7 @@ namespace Calnetro
                 {
                     return;
                 }
-                System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                StringBuilder sb = new StringBuilder();
                 sb.AppendLine("# Calnetro profile");
                 sb.AppendLine("table_sha256=" + rom.TableSha);
                 sb.AppendLine("chip=" + rom.Stock.Fam.Chip);

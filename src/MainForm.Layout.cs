@@ -525,8 +525,7 @@ namespace Calnetro
             {
                 return;
             }
-            float x = 0;
-            x = Pill(g, x, 0, it.Doc.Group, Th.Line, Th.Text);
+            float x = Pill(g, 0, 0, it.Doc.Group, Th.Line, Th.Text);
             x = Pill(g, x, 0, FieldDocs.RiskText(it.Doc.Risk), RiskColor(it.Doc.Risk), Color.White);
             if (it.Doc.AI)
             {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Management;
+using System.Text;
 using System.Windows.Forms;
 
 namespace Calnetro
@@ -54,7 +54,7 @@ namespace Calnetro
         /// </summary>
         void RefreshCompat()
         {
-            System.Text.StringBuilder t = new System.Text.StringBuilder();
+            StringBuilder t = new StringBuilder();
             if (rom != null)
             {
                 KnownRom kr = Compat.Find(rom);

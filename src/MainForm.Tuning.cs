@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Calnetro
@@ -442,7 +441,7 @@ namespace Calnetro
                     sets.AddRange(r.K.Sets(rom.Stock, r.Value));
                 }
             }
-            foreach (string line in (string[])extra.T.Lines)
+            foreach (string line in extra.T.Lines)
             {
                 string s = line.Split('#')[0].Trim();
                 if (s.Length == 0)

@@ -282,7 +282,7 @@ namespace Calnetro
                 new Knob(){ Key = "mem",  Group = "Clocks", Title = "Memory max clock", Unit = "MHz", Step = mf == 1 ? 5 : 10,
                     Hint = memhint,
                     Stock  = s => s.MaxOf("smc.FreqTableUclk") * mf,
-                    Sets   = (s, v) => RaiseList(s, "smc.FreqTableUclk", Math.Round(v / (double)mf), "od.max[UCLKFMAX]"),
+                    Sets   = (s, v) => RaiseList(s, "smc.FreqTableUclk", Math.Round(v / mf), "od.max[UCLKFMAX]"),
                     Normal = s => R(s * 0.8, s * 1.10),
                     Unlocked = s => R(s * 0.5, s * 1.25) },
 

@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.Management;
-using System.Security.Cryptography;
-using System.Drawing;
-using System.Windows.Forms;
 
 namespace Calnetro
 {

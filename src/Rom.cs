@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Calnetro
 {
@@ -113,11 +114,11 @@ namespace Calnetro
                 // The part number is looked for only in the first 4 KiB of the image, clamped to
                 // the file end.
                 string head = Encoding.ASCII.GetString(data, img, Math.Min(0x1000, data.Length - img));
-                var pn = System.Text.RegularExpressions.Regex.Match(head, @"113-[0-9A-Z\-]{6,}");
+                var pn = Regex.Match(head, @"113-[0-9A-Z\-]{6,}");
                 if (pn.Success) r.BiosPart = pn.Value;
                 // Scans up to 128 KiB. Match returns the leftmost hit in the text, whichever
                 // alternative it is.
-                var nm = System.Text.RegularExpressions.Regex.Match(Encoding.ASCII.GetString(data, img, Math.Min(0x20000, data.Length - img)), "V(620|540|520|320|340)|W6800");
+                var nm = Regex.Match(Encoding.ASCII.GetString(data, img, Math.Min(0x20000, data.Length - img)), "V(620|540|520|320|340)|W6800");
                 if (nm.Success) r.CardName = nm.Value == "W6800" ? "Radeon Pro W6800" : "Radeon Pro V" + nm.Groups[1].Value;
                 // The device ID overrides any name found in the text.
                 if (r.Device == 0x73A3) r.CardName = "Radeon Pro W6800";

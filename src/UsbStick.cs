@@ -155,7 +155,7 @@ namespace Calnetro
                 }
                 // Every listed file must have arrived at least once; a repeated name only
                 // overwrites the same file, since seen is a set.
-                if (UsbPayload.Files.Keys.Any(delegate (string k) { return !seen.Contains(k); }))
+                if (UsbPayload.Files.Keys.Any(k => !seen.Contains(k)))
                 {
                     try { Directory.Delete(workDir, true); } catch { }
                     return StickCorrupt;
@@ -300,19 +300,19 @@ try {
         List<EccCard> all;
         public List<EccCard> Picked = new List<EccCard>();
 
-        public UsbStickForm(List<EccCard> allCards, System.Collections.Generic.IEnumerable<EccCard> preselect, bool on)
+        public UsbStickForm(List<EccCard> allCards, IEnumerable<EccCard> preselect, bool on)
         {
             all = allCards;
             Text = "Robjørn - Make an ECC USB stick";
-            BackColor = Th.BG; ForeColor = Th.Text; Font = Th.F(9.5f); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; StartPosition = FormStartPosition.CenterParent; ClientSize = new System.Drawing.Size(Th.D(560), Th.D(520)); ShowInTaskbar = false;
+            BackColor = Th.BG; ForeColor = Th.Text; Font = Th.F(9.5f); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; StartPosition = FormStartPosition.CenterParent; ClientSize = new Size(Th.D(560), Th.D(520)); ShowInTaskbar = false;
             int x = Th.D(20), w = ClientSize.Width - Th.D(40), y = Th.D(16);
-            Label head = Lbl.Make("MAKE AN ECC USB STICK", Th.F(10, FontStyle.Bold), Th.Accent); head.Location = new System.Drawing.Point(x, y); y += Th.D(26);
-            Label intro = new Label { Text = "The stick holds a tiny Linux that does one job: it starts the AMD driver once with your ECC choice, so each card you pick stores the new setting, then it turns the PC off. It works with Secure Boot on or off. Your Windows disk is never touched.", Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(w, Th.D(52)), ForeColor = Th.Muted, UseMnemonic = false }; y += Th.D(58);
-            Label l1 = Lbl.Make("1. Memory ECC", Th.F(9.5f, FontStyle.Bold)); l1.Location = new System.Drawing.Point(x, y); y += Th.D(24);
-            rOff = new RadioButton { Text = "OFF  -  full 32 GB per card, no error correction", Location = new System.Drawing.Point(x + Th.D(8), y), AutoSize = true, ForeColor = Th.Text, Checked = !on }; y += Th.D(24);
-            rOn = new RadioButton { Text = "ON  -  about 30 GB per card, memory errors corrected", Location = new System.Drawing.Point(x + Th.D(8), y), AutoSize = true, ForeColor = Th.Text, Checked = on }; y += Th.D(32);
-            Label l2 = Lbl.Make("2. Cards to change", Th.F(9.5f, FontStyle.Bold)); l2.Location = new System.Drawing.Point(x, y); y += Th.D(24);
-            cards = new CheckedListBox { Location = new System.Drawing.Point(x + Th.D(8), y), Size = new System.Drawing.Size(w - Th.D(8), Th.D(92)), BackColor = Th.Panel, ForeColor = Th.Text, BorderStyle = BorderStyle.None, CheckOnClick = true };
+            Label head = Lbl.Make("MAKE AN ECC USB STICK", Th.F(10, FontStyle.Bold), Th.Accent); head.Location = new Point(x, y); y += Th.D(26);
+            Label intro = new Label { Text = "The stick holds a tiny Linux that does one job: it starts the AMD driver once with your ECC choice, so each card you pick stores the new setting, then it turns the PC off. It works with Secure Boot on or off. Your Windows disk is never touched.", Location = new Point(x, y), Size = new Size(w, Th.D(52)), ForeColor = Th.Muted, UseMnemonic = false }; y += Th.D(58);
+            Label l1 = Lbl.Make("1. Memory ECC", Th.F(9.5f, FontStyle.Bold)); l1.Location = new Point(x, y); y += Th.D(24);
+            rOff = new RadioButton { Text = "OFF  -  full 32 GB per card, no error correction", Location = new Point(x + Th.D(8), y), AutoSize = true, ForeColor = Th.Text, Checked = !on }; y += Th.D(24);
+            rOn = new RadioButton { Text = "ON  -  about 30 GB per card, memory errors corrected", Location = new Point(x + Th.D(8), y), AutoSize = true, ForeColor = Th.Text, Checked = on }; y += Th.D(32);
+            Label l2 = Lbl.Make("2. Cards to change", Th.F(9.5f, FontStyle.Bold)); l2.Location = new Point(x, y); y += Th.D(24);
+            cards = new CheckedListBox { Location = new Point(x + Th.D(8), y), Size = new Size(w - Th.D(8), Th.D(92)), BackColor = Th.Panel, ForeColor = Th.Text, BorderStyle = BorderStyle.None, CheckOnClick = true };
             // With nothing preselected, every card starts ticked.
             HashSet<EccCard> pre = new HashSet<EccCard>(preselect ?? new EccCard[0]);
             for (int i = 0; i < all.Count; i++)
@@ -323,16 +323,16 @@ try {
                 cards.Items.Add(string.Format("GPU {0}  ·  {1}  ·  PCI {2}  ·  {3}", i + 1, c.Model, c.Pci, c.VramBytes > 0 ? string.Format("{0:0.0} GB now", c.VramGB) : "size unknown"), pre.Count == 0 || pre.Contains(c));
             }
             y += Th.D(100);
-            Label l3 = Lbl.Make("3. USB stick (it will be ERASED)", Th.F(9.5f, FontStyle.Bold)); l3.Location = new System.Drawing.Point(x, y); y += Th.D(24);
-            disks = new ComboBox { Location = new System.Drawing.Point(x + Th.D(8), y), Size = new System.Drawing.Size(w - Th.D(110), Th.D(26)), DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Th.Panel, ForeColor = Th.Text, FlatStyle = FlatStyle.Flat };
-            FlatButton rf = new FlatButton("Refresh", FlatButton.Kind.Ghost) { Height = Th.D(28), Location = new System.Drawing.Point(x + w - Th.D(94), y - Th.D(1)) };
+            Label l3 = Lbl.Make("3. USB stick (it will be ERASED)", Th.F(9.5f, FontStyle.Bold)); l3.Location = new Point(x, y); y += Th.D(24);
+            disks = new ComboBox { Location = new Point(x + Th.D(8), y), Size = new Size(w - Th.D(110), Th.D(26)), DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Th.Panel, ForeColor = Th.Text, FlatStyle = FlatStyle.Flat };
+            FlatButton rf = new FlatButton("Refresh", FlatButton.Kind.Ghost) { Height = Th.D(28), Location = new Point(x + w - Th.D(94), y - Th.D(1)) };
             rf.Click += delegate { LoadDisks(); };
             y += Th.D(36);
-            note = new Label { Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(w, Th.D(40)), ForeColor = Th.Dim, UseMnemonic = false, Text = "Any stick of 1 GB or more. Only USB disks are listed; Windows and system disks are never shown." }; y += Th.D(46);
+            note = new Label { Location = new Point(x, y), Size = new Size(w, Th.D(40)), ForeColor = Th.Dim, UseMnemonic = false, Text = "Any stick of 1 GB or more. Only USB disks are listed; Windows and system disks are never shown." }; y += Th.D(46);
             FlatButton cancel = new FlatButton("Cancel", FlatButton.Kind.Ghost) { Height = Th.D(36) };
             FlatButton go = new FlatButton("Write the stick…", FlatButton.Kind.Accent) { Height = Th.D(36) };
-            cancel.Location = new System.Drawing.Point(ClientSize.Width - Th.D(20) - cancel.Width, ClientSize.Height - Th.D(52));
-            go.Location = new System.Drawing.Point(cancel.Left - Th.D(10) - go.Width, cancel.Top);
+            cancel.Location = new Point(ClientSize.Width - Th.D(20) - cancel.Width, ClientSize.Height - Th.D(52));
+            go.Location = new Point(cancel.Left - Th.D(10) - go.Width, cancel.Top);
             cancel.Click += delegate { DialogResult = DialogResult.Cancel; Close(); };
             go.Click += delegate { Go(); };
             // Escape is handled through KeyPreview and KeyDown rather than CancelButton.
@@ -354,7 +354,7 @@ try {
 
         void Go()
         {
-            Picked = System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<int>(cards.CheckedIndices), delegate (int i) { return all[i]; }).ToList();
+            Picked = cards.CheckedIndices.Cast<int>().Select(i => all[i]).ToList();
             Disk = disks.SelectedItem as UsbDisk;
             On = rOn.Checked;
             if (Picked.Count == 0) { Msg.Show(this, "Tick at least one card.", "Robjørn"); return; }
