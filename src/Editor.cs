@@ -24,14 +24,14 @@ namespace Calnetro
             var changes = new List<Change>();
             foreach (var kv in sets)
             {
-                Field f; int av;
-                t.Resolve(kv.Key, out f, out av);
+                Field f; int i;
+                t.Resolve(kv.Key, out f, out i);
                 // The typed value is rounded to what the table can store, and all checks and the
                 // change list use that stored value. With Scale 100, 1.234 becomes raw 123 and is
                 // checked as 1.23.
                 long raw = (long)Math.Round(kv.Value * f.Scale);
                 double wanted = raw / f.Scale;
-                double old = stock.Get(f, av);
+                double old = stock.Get(f, i);
 
                 // Force skips every limit below, but the value is still written.
                 if (!force)
@@ -42,27 +42,27 @@ namespace Calnetro
                         (f.Name.Contains("MaxVoltage") || f.Name.StartsWith("Vddc") || f.Name.Contains("VddcLimit")))
                         throw new VfException(string.Format(
                             "{0} = {1} mV is above the {2} mV safety ceiling. Turn on extended ranges to allow it.",
-                            f.Label(av), wanted, voltCeil));
+                            f.Label(i), wanted, voltCeil));
                     // A zero stock value skips this check, since 1.5 × 0 would reject any positive
                     // value. With stock 200, up to 300 is allowed.
                     if ((f.Name.Contains("PowerLimit") || f.Name.Contains("TdcLimit")) && old > 0 && wanted > old * 1.5)
                         throw new VfException(string.Format(
                             "{0} = {1} is more than 1.5× stock ({2}). Turn on extended ranges to allow it.",
-                            f.Label(av), wanted, old));
+                            f.Label(i), wanted, old));
                     // This limit is fixed at 110 and does not follow voltCeil.
                     if (f.Unit == "°C" && f.Name.Contains("Limit") && wanted > 110)
                         throw new VfException(string.Format(
-                            "{0} = {1} °C is above 110 °C. Turn on extended ranges to allow it.", f.Label(av), wanted));
+                            "{0} = {1} °C is above 110 °C. Turn on extended ranges to allow it.", f.Label(i), wanted));
                 }
 
-                t.SetRaw(f, av, raw);
+                t.SetRaw(f, i, raw);
                 // A key set more than once keeps only its last row. If a later set returns it to
                 // stock, the field drops out of the list.
-                changes.RemoveAll(c => c.Field == f.Label(av));
+                changes.RemoveAll(c => c.Field == f.Label(i));
                 // Changes are measured against stock, not the table's previous value. The
                 // tolerance keeps float noise out of the list.
                 if (Math.Abs(wanted - old) > 1e-9)
-                    changes.Add(new Change { Field = f.Label(av), Old = old, New = wanted, Unit = f.Unit });
+                    changes.Add(new Change { Field = f.Label(i), Old = old, New = wanted, Unit = f.Unit });
             }
             return changes;
         }

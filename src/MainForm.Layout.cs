@@ -684,8 +684,8 @@ namespace Calnetro
             AdvItem it = fieldList.SelectedItem as AdvItem;
             bool hasItem = it != null;
             advHas = hasItem;
-            Control[] both = new Control[] { dRaw, dBadges, dValue, dWhyH, dWhy };
-            foreach (Control c in both)
+            Control[] itemOnly = new Control[] { dRaw, dBadges, dValue, dWhyH, dWhy };
+            foreach (Control c in itemOnly)
             {
                 c.Visible = hasItem;
             }

@@ -135,7 +135,7 @@ namespace Calnetro
         // ---------------------------------------------------- tab content
         void LayoutTune()
         {
-            // Two columns: Clocks and Power on the left, every other group on the right. x holds
+            // Two columns: Clocks and Power on the left, every other group on the right. colY holds
             // the next free y of each column. Adding AutoScrollPosition.Y, which is zero or
             // negative, keeps the positions correct while the page is scrolled.
             if (rom == null)
@@ -151,7 +151,7 @@ namespace Calnetro
                 y = banner.Bottom + Th.D(12);
             }
             int cw = (tw - Th.D(16)) / 2;
-            int[] x = new int[] { y, y };
+            int[] colY = new int[] { y, y };
             foreach (CardPanel card in groupCards)
             {
                 int col = (string)card.Tag == "Clocks" || (string)card.Tag == "Power" ? 0 : 1;
@@ -160,20 +160,20 @@ namespace Calnetro
                 // A 40-unit header, 84 units per knob row and 6 at the bottom. Three knobs give
                 // 298.
                 int h = Th.D(40) + kids.Count * Th.D(84) + Th.D(6);
-                card.SetBounds(px, x[col], cw, h);
+                card.SetBounds(px, colY[col], cw, h);
                 int ky = Th.D(36);
                 foreach (KnobRow kr in kids)
                 {
                     kr.SetBounds(Th.D(16), ky, cw - Th.D(32), Th.D(82));
                     ky += Th.D(84);
                 }
-                x[col] += h + Th.D(12);
+                colY[col] += h + Th.D(12);
             }
             // The summary fills the right column down to the end of the left one, and is never
             // shorter than 170. With the left column ending at 700 and the right at 400, it gets
             // 288.
-            int sy = Math.Max(Th.D(170), x[0] - x[1] - Th.D(12));
-            summaryCard.SetBounds(cw + Th.D(16), x[1], cw, sy);
+            int sy = Math.Max(Th.D(170), colY[0] - colY[1] - Th.D(12));
+            summaryCard.SetBounds(cw + Th.D(16), colY[1], cw, sy);
         }
 
         /// <summary>

@@ -590,8 +590,8 @@ namespace Calnetro
         string MemMsg()
         {
             // A memory factor of 2 selects the GDDR6 text. Any other factor gets the HBM2 text.
-            bool nv = rom.Stock.Fam.MemFactor(rom.Stock) == 2;
-            return nv
+            bool gddr6 = rom.Stock.Fam.MemFactor(rom.Stock) == 2;
+            return gddr6
                 ? "Memory above " + KnobRow.Fmt(rom.Stock.Fam.MemWarn(0)) + " MHz is past what most 16 Gbps GDDR6 holds reliably.\n\n" +
                   "Some cards reach 2350, but many don't. Unstable VRAM doesn't always crash. It can give silently wrong " +
                   "compute or AI results. Go up 25-50 MHz at a time, test each step, and keep the memory cool. " +

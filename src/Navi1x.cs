@@ -301,12 +301,11 @@ namespace Calnetro
 
         public override List<Preset> Presets()
         {
-            // Inside this method L is the preset list, not the layout helper used by Build.
-            var L = Family.BasePresets();
+            var list = Family.BasePresets();
             // Mult entries are keyed by Knob.Key, so "gfx" and "tdc_gfx" must match the keys in
             // Knobs. A gfx multiplier of 1.12 on 1600 MHz gives 1792.
-            var s = new Preset() { Name = "Strong OC", Hot = true }; s.Mult["gfx"] = 1.12; s.Mult["power"] = 1.20; s.Mult["tdc_gfx"] = 1.15; L.Add(s);
-            return L;
+            var s = new Preset() { Name = "Strong OC", Hot = true }; s.Mult["gfx"] = 1.12; s.Mult["power"] = 1.20; s.Mult["tdc_gfx"] = 1.15; list.Add(s);
+            return list;
         }
         #endregion
     }

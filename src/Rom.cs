@@ -289,8 +289,8 @@ namespace Calnetro
             // Problems are checked first, so a known table with layout problems still reports
             // failure.
             if (r.Stock.Problems.Count > 0) return "Layout check FAILED";
-            var kk = Find(r);
-            return kk != null ? "✓ Known firmware (" + kk.Bios + ", layout verified)" : "Layout check passed · not yet verified on a real card";
+            var known = Find(r);
+            return known != null ? "✓ Known firmware (" + known.Bios + ", layout verified)" : "Layout check passed · not yet verified on a real card";
         }
     }
 }

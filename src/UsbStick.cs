@@ -180,12 +180,12 @@ namespace Calnetro
 
         // ---- the script ----
         // Navi 21 device IDs the stick accepts.
-        public static readonly int[] Navi21 = {
+        public static readonly int[] Navi21Ids = {
             0x73a0, 0x73a1, 0x73a2, 0x73a3, 0x73a5, 0x73a8, 0x73a9,
             0x73ab, 0x73ac, 0x73ad, 0x73ae, 0x73af, 0x73bf
         };
 
-        public static bool IsNavi21(int devId) { return Navi21.Contains(devId); }
+        public static bool IsNavi21(int devId) { return Navi21Ids.Contains(devId); }
         public static string Script(UsbDisk d, bool on, IEnumerable<EccCard> picked, IEnumerable<EccCard> navi21)
         {
             List<EccCard> p = picked.OrderBy(c => c.Bus).ToList();
