@@ -150,7 +150,7 @@ public static class Ecc {
     public static List<EccCard> Cards() {
         if (Fake) return FakeCards();
         var diag = new StringBuilder();
-        diag.AppendFormat("Calnetro {0} ECC details  |  {1}  |  {2}-bit\r\n", "1.5.2", Environment.OSVersion, IntPtr.Size * 8);
+        diag.AppendFormat("Calnetro {0} ECC details  |  {1}  |  {2}-bit\r\n", Program.Version, Environment.OSVersion, IntPtr.Size * 8);
         LastError = "";
         // Outside Windows there is no device list, so cards can only come from the library.
         var cards = Environment.OSVersion.Platform == PlatformID.Win32NT ? PnpCards(diag) : new List<EccCard>();

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace Calnetro
 {
-    // <summary>Save the table out once it is edited - as bytes and a script for Linux, and as a registry file and script for Windows.</summary>
+    /// <summary>Save the table out once it is edited - as bytes and a script for Linux, and as a registry file and script for Windows.</summary>
     public static class Editor
     {
         /// <summary>
@@ -109,7 +109,7 @@ namespace Calnetro
 
             var m = new StringBuilder();
             m.Append("{\n");
-            m.AppendFormat("  \"tool\": \"Calnetro {0}\",\n", "1.5.2");
+            m.AppendFormat("  \"tool\": \"Calnetro {0}\",\n", Program.Version);
             m.AppendFormat("  \"card\": \"{0}\",\n  \"chip\": \"{1}\",\n", rom.CardName, mod.Fam.Chip);
             m.AppendFormat("  \"pci_id\": \"{0:X4}:{1:X4}\",\n", rom.Vendor, rom.Device);
             m.AppendFormat("  \"source\": \"{0}\",\n  \"source_sha256\": \"{1}\",\n", Esc(rom.FileName), rom.FileSha);

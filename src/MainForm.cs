@@ -156,7 +156,7 @@ namespace Calnetro
         /// </summary>
         public MainForm()
         {
-            Text = "Robjørn 1.5.2 - takes from the datacenter, gives to the homelab";
+            Text = Program.Name + " " + Program.Version + " - takes from the datacenter, gives to the homelab";
             BackColor = Th.BG;
             ForeColor = Th.Text;
             Font = Th.F(9.75f);
