@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Calnetro.Tests
 {
-    /// <summary>The ECC, USB-stick, licence, coffee and automation jobs, in the code's own ECC test mode.</summary>
+    /// <summary>The ECC, USB-stick, licence, coffee and automation features, in the code's own ECC test mode.</summary>
     public class EccTests : WindowTest
     {
         public EccTests()

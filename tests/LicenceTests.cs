@@ -73,7 +73,7 @@ namespace Calnetro.Tests
             Assert.Contains("Robjørn needs a license.", sw.ToString());
         }
 
-        /// <summary>Job 2: the console start, against the licence server's stand-in.</summary>
+        /// <summary>The console start, against the licence server's stand-in.</summary>
         [Fact]
         public void ConsoleStartAsksThreeTimesThenExitsWith3()
         {
@@ -117,7 +117,7 @@ namespace Calnetro.Tests
             catch (SocketException) { return false; }
         }
 
-        /// <summary>Job 1: the licence dialog, a malformed key, a refused key, then Quit.</summary>
+        /// <summary>The licence dialog, a malformed key, a refused key, then Quit.</summary>
         [Fact]
         public void GuiGateShowsTheDialogAndQuitLeavesItClosed()
         {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Calnetro.Tests
 {
-    /// <summary>The main window's firmware jobs, as Program.Main starts it after the licence gate.</summary>
+    /// <summary>The main window's firmware work, as Program.Main starts it after the licence gate.</summary>
     public class MainFormTests : WindowTest
     {
         readonly string rom = Firmware.Navi21Rom();
