@@ -239,10 +239,9 @@ namespace Calnetro
                 tab.Cursor = Cursors.Hand;
                 tab.Location = new Point(x, Th.D(8));
                 x += tab.PreferredWidth + Th.D(22);
-                string name = n;
                 // The tab text doubles as the page name for ShowTab, so tab names and the names
                 // checked in ShowTab must stay the same.
-                tab.Click += delegate { ShowTab(name); };
+                tab.Click += delegate { ShowTab(n); };
                 tabs[n] = tab;
                 tabBar.Controls.Add(tab);
             }
@@ -326,13 +325,12 @@ namespace Calnetro
                 };
                 fb.AutoWidth();
                 fb.Width -= Th.D(8);
-                string gg = g;
                 fb.Click += delegate
                 {
-                    advGroup = gg;
+                    advGroup = g;
                     foreach (KeyValuePair<string, FlatButton> kv in advChips)
                     {
-                        kv.Value.Selected = kv.Key == gg;
+                        kv.Value.Selected = kv.Key == g;
                         kv.Value.Invalidate();
                     }
                     RefreshFieldList();

@@ -193,8 +193,7 @@ namespace Calnetro
             foreach (string n in rom.Stock.Fam.Presets().Select(p => p.Name + (p.Hot ? "*" : string.Empty)).Concat(new[] { "Custom" }))
             {
                 FlatButton b = new FlatButton(n, FlatButton.Kind.Toggle) { Height = Th.D(32) };
-                string name = n;
-                b.Click += delegate { ApplyPreset(name.TrimEnd('*')); };
+                b.Click += delegate { ApplyPreset(n.TrimEnd('*')); };
                 presetBtns[n.TrimEnd('*')] = b;
                 presetBar.Controls.Add(b);
                 anyHot |= n.EndsWith("*");
