@@ -27,7 +27,7 @@ namespace Calnetro
         /// <summary>
         /// Any positive mode counts as on.
         /// </summary>
-        public static string ModeText(int m) { return m < 0 ? "?" : (m == 0 ? "OFF" : "ON"); }
+        public static string ModeText(int m) { return m < 0 ? "?" : (m == Ecc.OFF ? "OFF" : "ON"); }
 
         /// <summary>
         /// Modes are compared as on or off, and both must be known.

@@ -522,7 +522,7 @@ namespace Calnetro
                 }
                 else if (c.Pending)
                 {
-                    why = "→ turns " + EccCard.ModeText(c.DesiredMode) + " after restart" + (c.DesiredMode == 0 ? " (all memory usable)" : " (1/16 of memory used for ECC)");
+                    why = "→ turns " + EccCard.ModeText(c.DesiredMode) + " after restart" + (c.DesiredMode == Ecc.OFF ? " (all memory usable)" : " (1/16 of memory used for ECC)");
                     whyC = Th.Warn;
                 }
                 else if (c.IsOn && c.Sec >= 0)
@@ -535,7 +535,7 @@ namespace Calnetro
                 }
                 else
                 {
-                    why = c.CurrentMode == 0
+                    why = c.CurrentMode == Ecc.OFF
                         ? "Memory errors aren't checked or counted."
                         : string.Empty;
                 }
